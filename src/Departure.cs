@@ -134,7 +134,7 @@ namespace TheFinalQuota
                 // The host decides in Request. Here the scan is consumed for any dead local
                 // player.
                 if (context.performed && !local.inSpecialMenu && !local.isTypingChat)
-                    Arena.Instance.NotifyHost("depart");
+                    Arena.Instance.NotifyHost("depart", "");
                 return false;
             }
         }
