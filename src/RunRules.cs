@@ -46,11 +46,12 @@ public sealed class RunRules
 
     /// <summary>
     /// One life lost and the streak reset. True when a life remains (a respawn is pending), false
-    /// when the runner is out.
+    /// when the runner is out. A runner already waiting for its respawn loses nothing more, since
+    /// Arena reports the same death every frame until the revive.
     /// </summary>
     public bool Die(int player)
     {
-        if (!Players.TryGetValue(player, out var row) || row.Dead) return false;
+        if (!Players.TryGetValue(player, out var row) || row.Dead || row.Pending) return false;
         row.Lives = Math.Max(0, row.Lives - 1); row.Streak = 0;
         if (row.Lives > 0) { row.Pending = true; return true; }
         row.Pending = false; row.Dead = true;
@@ -72,8 +73,8 @@ public sealed class RunRules
     }
 
     /// <summary>
-    /// Each enemy counts once per run. A kill from the current life of a runner still in the run
-    /// raises the streak; every third streak kill gives one more life and answers true. Example:
+    /// Each enemy counts once per run. A kill from the current life of a runner still in the run,
+    /// and not waiting for a respawn, raises the streak; every third streak kill gives one more life and answers true. Example:
     /// streak 2 plus a kill gives streak 3, lives + 1 and true.
     /// </summary>
     public bool Kill(ulong enemy, int player, int life)
@@ -81,7 +82,7 @@ public sealed class RunRules
         if (!killed.Add(enemy)) return false;
         var row = Row(player);
         row.Kills++;
-        if (!IsCurrentLife(player, life) || !row.Entered || row.Dead) return false;
+        if (!IsCurrentLife(player, life) || !row.Entered || row.Dead || row.Pending) return false;
         row.Streak++;
         if (row.Streak % 3 != 0) return false;
         row.Lives++;

@@ -97,12 +97,10 @@ namespace Unity.Netcode
         {
             if (!IsServer) throw new InvalidOperationException("Only the server disconnects clients.");
             if (clientId == ServerClientId || !connectedClientsIds.Remove(clientId)) return;
-            foreach (var obj in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values))
-                if (obj != null && obj.OwnerClientId == clientId) obj.ChangeOwnership(ServerClientId);
             OnClientDisconnectCallback?.Invoke(clientId);
         }
 
-        public void Shutdown(bool discardMessageQueue = false)
+        public void Shutdown()
         {
             if (!IsListening) return;
             foreach (var obj in new List<NetworkObject>(SpawnManager.SpawnedObjects.Values))
@@ -282,9 +280,6 @@ namespace Unity.Netcode
             return networkParent != null && TrySetParent(networkParent, worldPositionStays);
         }
 
-        public bool TrySetParent(GameObject parent, bool worldPositionStays = true) =>
-            parent == null ? TrySetParent((NetworkObject)null, worldPositionStays) : TrySetParent(parent.transform, worldPositionStays);
-
         /// <summary>Only the server reparents a spawned object, and only under a spawned NetworkObject or the scene root.</summary>
         public bool TrySetParent(NetworkObject parent, bool worldPositionStays = true)
         {
@@ -329,27 +324,16 @@ namespace Unity.Netcode
             NetworkObjectId = networkObject.NetworkObjectId;
         }
 
-        public NetworkObjectReference(GameObject gameObject)
-        {
-            if (gameObject == null) throw new ArgumentNullException(nameof(gameObject));
-            var networkObject = gameObject.GetComponent<NetworkObject>();
-            if (networkObject == null) throw new ArgumentException("NetworkObjectReference can only be created from GameObjects with a NetworkObject.");
-            this = new NetworkObjectReference(networkObject);
-        }
-
-        public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
+        public bool TryGet(out NetworkObject networkObject)
         {
             networkObject = null;
-            var manager = networkManager ?? NetworkManager.Singleton;
+            var manager = NetworkManager.Singleton;
             if (manager == null || !manager.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out var found) || found == null) return false;
             networkObject = found;
             return true;
         }
 
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
-        public static implicit operator NetworkObject(NetworkObjectReference reference) => reference.TryGet(out var found) ? found : null;
-        public static implicit operator GameObject(NetworkObjectReference reference) => reference.TryGet(out var found) ? found.gameObject : null;
     }
 }
 

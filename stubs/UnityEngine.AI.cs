@@ -8,8 +8,6 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public float distance { get; set; }
-        public bool hit { get; set; }
     }
 
     public struct NavMeshQueryFilter
@@ -29,7 +27,7 @@ namespace UnityEngine.AI
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition, distance = 0f, hit = true };
+            hit = new NavMeshHit { position = sourcePosition };
             return true;
         }
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter) =>
@@ -53,7 +51,6 @@ namespace UnityEngine.AI
         public float baseOffset;
         public int areaMask = NavMesh.AllAreas;
         public int agentTypeID;
-        public bool isStopped;
         [SerializeField] Vector3 m_Destination;
         [SerializeField] bool m_HasPath;
 
@@ -72,14 +69,13 @@ namespace UnityEngine.AI
             m_HasPath = false;
             return true;
         }
-        public void ResetPath() => m_HasPath = false;
 
         /// <summary>Called by EngineLoop.Frame: each live agent steps toward its destination.</summary>
         internal static void MoveAll(float deltaTime)
         {
             foreach (var agent in Object.FindObjectsOfType<NavMeshAgent>())
             {
-                if (!agent.enabled || !agent.m_HasPath || agent.isStopped) continue;
+                if (!agent.enabled || !agent.m_HasPath) continue;
                 var from = agent.transform.position;
                 var to = Vector3.MoveTowards(from, agent.m_Destination, agent.speed * deltaTime);
                 agent.transform.position = to;

@@ -63,11 +63,11 @@ namespace UnityEngine
     public static class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
-        public static bool queriesHitTriggers { get; set; } = true;
 
         static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            // UseGlobal follows Unity's default setting, under which queries hit triggers.
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             return Object.FindObjectsOfType<Collider>().Where(c => c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger));
         }
 

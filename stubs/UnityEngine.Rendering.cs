@@ -7,23 +7,22 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
     public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
     {
         [SerializeField] internal int m_Width, m_Height;
-        public virtual int width { get => m_Width; set => m_Width = value; }
-        public virtual int height { get => m_Height; set => m_Height = value; }
+        public int width => m_Width;
+        public int height => m_Height;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     public sealed class Texture2D : Texture
     {
-        public TextureFormat format { get; private set; }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            m_Width = width; m_Height = height; format = textureFormat;
+            m_Width = width; m_Height = height;
         }
     }
 
@@ -48,12 +47,10 @@ namespace UnityEngine
     public sealed class RenderTexture : Texture
     {
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
-        public RenderTextureFormat format { get; set; }
         bool created;
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
-            m_Width = width; m_Height = height; this.depth = depth; this.format = format;
+            m_Width = width; m_Height = height;
         }
         public bool Create() { created = true; return true; }
         public void Release() { created = false; }
@@ -62,11 +59,7 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
-            new Sprite { texture = texture, rect = rect, pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = texture };
     }
 
     public sealed class Shader : Object { }
@@ -83,9 +76,7 @@ namespace UnityEngine
             m_Name = source.m_Name;
             foreach (var kv in source.textures) textures[kv.Key] = kv.Value;
         }
-        public Shader shader { get => m_Shader; set => m_Shader = value; }
         public void SetTexture(string name, Texture value) => textures[name] = value;
-        public Texture GetTexture(string name) => textures.TryGetValue(name, out var t) ? t : null;
         /// <summary>A property exists once it has been set.</summary>
         public bool HasProperty(string name) => textures.ContainsKey(name);
     }

@@ -55,7 +55,6 @@ namespace UnityEngine.SceneManagement
         internal static string NameOf(int handle) => loaded.TryGetValue(handle, out var n) ? n : null;
         internal static Scene SceneOf(int handle) => new Scene(handle);
 
-        public static Scene GetActiveScene() => new Scene(activeHandle);
         public static Scene GetSceneByName(string name) =>
             new Scene(loaded.Where(kv => kv.Key != DontDestroyOnLoadHandle && kv.Value == name).Select(kv => kv.Key).FirstOrDefault());
 

@@ -64,7 +64,6 @@ namespace UnityEngine
             if (!Alive(obj)) return;
             EngineLoop.pendingDestroys.Add((obj, Time.time64 + Math.Max(0f, t)));
         }
-        public static void DestroyImmediate(Object obj) { if (Alive(obj)) EngineLoop.DestroyNow(obj); }
 
         public static void DontDestroyOnLoad(Object target)
         {
@@ -117,7 +116,6 @@ namespace UnityEngine
         public Transform transform => (Transform)components[0];
         public GameObject gameObject => this;
         public string tag { get => m_Tag; set => m_Tag = value ?? "Untagged"; }
-        public bool CompareTag(string tag) => m_Tag == tag;
         public bool activeSelf => m_Active;
         public bool activeInHierarchy
         {
@@ -156,7 +154,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-        public T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
+        internal T[] GetComponents<T>() => components.Where(c => !c.destroyed && c is T).Cast<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
@@ -187,10 +185,8 @@ namespace UnityEngine
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
         public string tag { get => m_GameObject.tag; set => m_GameObject.tag = value; }
-        public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>(false);
@@ -207,20 +203,11 @@ namespace UnityEngine
             get => m_Enabled;
             set { if (m_Enabled == value) return; m_Enabled = value; EngineLoop.Refresh(this); }
         }
-        public bool isActiveAndEnabled => m_Enabled && m_GameObject != null && m_GameObject.activeInHierarchy && m_GameObject.IsInScene;
     }
 
     public class YieldInstruction { }
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-    }
+    public class AsyncOperation : YieldInstruction { }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal float m_Seconds;
-        public WaitForSeconds(float seconds) { m_Seconds = seconds; }
-    }
     public class WaitForSecondsRealtime : YieldInstruction
     {
         public float waitTime { get; set; }
@@ -298,7 +285,7 @@ namespace UnityEngine
             set => m_LocalRotation = (m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value).Normalized();
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-        public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
+        internal Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
@@ -306,7 +293,6 @@ namespace UnityEngine
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
         public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         public bool IsChildOf(Transform parent)
         {
@@ -364,7 +350,6 @@ namespace UnityEngine
             var local = m_LocalRotation * Vector3.Scale(m_LocalScale, v);
             return m_Parent == null ? local : m_Parent.TransformVector(local);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
     }
 
     /// <summary>A transform with a layout rect: the pivot sits at anchoredPosition from the anchors' reference point.</summary>
@@ -429,20 +414,17 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static double time64, unscaledTime64, realtime;
+        internal static double time64, realtime;
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
+        public static float unscaledDeltaTime => deltaTime;
         public static float time => (float)time64;
         public static float realtimeSinceStartup => (float)realtime;
         public static double realtimeSinceStartupAsDouble => realtime;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Debug
     {
-        public static void Log(object message) => Console.Out.WriteLine(message?.ToString() ?? "Null");
-        public static void LogWarning(object message) => Console.Error.WriteLine(message?.ToString() ?? "Null");
         public static void LogError(object message) => Console.Error.WriteLine(message?.ToString() ?? "Null");
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
@@ -466,7 +448,7 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rng = new System.Random(0);
-        public static void InitState(int seed) { rng = new System.Random(seed); }
+        internal static void Reseed() => rng = new System.Random(0);
         public static float value => (float)rng.NextDouble();
         public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : rng.Next(minInclusive, maxExclusive);
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)rng.NextDouble() * (maxInclusive - minInclusive);
@@ -482,9 +464,8 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float PI = (float)Math.PI;
-        public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
+        public const float Deg2Rad = (float)Math.PI / 180f;
+        public const float Rad2Deg = 180f / (float)Math.PI;
         public static float Abs(float f) => Math.Abs(f);
         public static int Abs(int v) => Math.Abs(v);
         public static float Min(float a, float b) => a < b ? a : b;
@@ -494,11 +475,7 @@ namespace UnityEngine
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-        public static float MoveTowards(float current, float target, float maxDelta) =>
-            Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
-        public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Sin(float f) => (float)Math.Sin(f);
         public static float Cos(float f) => (float)Math.Cos(f);
@@ -513,23 +490,14 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
-        public static Vector2 zero => new Vector2(0f, 0f);
-        public static Vector2 one => new Vector2(1f, 1f);
         public static Vector2 up => new Vector2(0f, 1f);
-        public static Vector2 down => new Vector2(0f, -1f);
-        public static Vector2 left => new Vector2(-1f, 0f);
-        public static Vector2 right => new Vector2(1f, 0f);
         public float this[int i] { get => i == 0 ? x : y; set { if (i == 0) x = value; else y = value; } }
         public float sqrMagnitude => x * x + y * y;
-        public float magnitude => Mathf.Sqrt(sqrMagnitude);
-        public Vector2 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
@@ -545,7 +513,6 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-        public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
@@ -562,7 +529,6 @@ namespace UnityEngine
         public float sqrMagnitude => x * x + y * y + z * z;
         public float magnitude => Mathf.Sqrt(sqrMagnitude);
         public Vector3 normalized => Normalize(this);
-        public void Normalize() => this = Normalize(this);
         public static Vector3 Normalize(Vector3 v) { float m = v.magnitude; return m > 1e-5f ? v / m : zero; }
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -712,8 +678,6 @@ namespace UnityEngine
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color white => new Color(1f, 1f, 1f, 1f);
-        public static Color red => new Color(1f, 0f, 0f, 1f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
         public static bool operator ==(Color x, Color y) => x.Equals(y);
         public static bool operator !=(Color x, Color y) => !x.Equals(y);
         public bool Equals(Color o) => r == o.r && g == o.g && b == o.b && a == o.a;
@@ -826,6 +790,8 @@ namespace UnityEngine
         static readonly System.Text.Json.JsonSerializerOptions options = new System.Text.Json.JsonSerializerOptions
         {
             IncludeFields = true,
+            // Quotes inside strings are written as \" and other characters as they are, like Unity.
+            Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             TypeInfoResolver = new System.Text.Json.Serialization.Metadata.DefaultJsonTypeInfoResolver { Modifiers = { UnityFieldsOnly } },
         };
 
@@ -835,13 +801,13 @@ namespace UnityEngine
             for (int i = info.Properties.Count - 1; i >= 0; i--)
             {
                 var field = info.Properties[i].AttributeProvider as FieldInfo;
-                if (field == null || field.IsNotSerialized || !EngineLoop.SerializableType(field.FieldType) || typeof(Object).IsAssignableFrom(field.FieldType))
+                if (field == null || field.IsDefined(typeof(NonSerializedAttribute), false) || !EngineLoop.SerializableType(field.FieldType) || typeof(Object).IsAssignableFrom(field.FieldType))
                     info.Properties.RemoveAt(i);
             }
             for (var t = info.Type; t != null && t != typeof(object); t = t.BaseType)
                 foreach (var field in t.GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (field.GetCustomAttribute<SerializeField>() == null || field.IsNotSerialized || !EngineLoop.SerializableType(field.FieldType)) continue;
+                    if (field.GetCustomAttribute<SerializeField>() == null || field.IsDefined(typeof(NonSerializedAttribute), false) || !EngineLoop.SerializableType(field.FieldType)) continue;
                     var p = info.CreateJsonPropertyInfo(field.FieldType, field.Name);
                     var f = field;
                     p.Get = o => f.GetValue(o);
@@ -862,7 +828,7 @@ namespace UnityEngine
     /// <summary>
     /// Stand-in frame driver: the native player loop's part. Frame advances the deterministic clock
     /// and runs Start, Update, LateUpdate, coroutines and the pending destroys. MakeAsset turns a
-    /// hierarchy into a prefab asset; Reset destroys every object and restarts the clock.
+    /// hierarchy into a prefab asset; Reset destroys every object for a fresh world.
     /// </summary>
     public static class EngineLoop
     {
@@ -878,10 +844,8 @@ namespace UnityEngine
         public static void Frame(float deltaTime = 1f / 60f)
         {
             Time.frameCount++;
-            Time.unscaledDeltaTime = deltaTime;
-            Time.deltaTime = deltaTime * Time.timeScale;
-            Time.time64 += Time.deltaTime;
-            Time.unscaledTime64 += deltaTime;
+            Time.deltaTime = deltaTime;
+            Time.time64 += deltaTime;
             Time.realtime += deltaTime;
 
             RunStarts();
@@ -919,16 +883,17 @@ namespace UnityEngine
             return gameObject;
         }
 
-        /// <summary>Destroys every object (scene objects, persistent ones and assets) and restarts the clock.</summary>
+        /// <summary>
+        /// Destroys every object (scene objects, persistent ones and assets) for a fresh world. The clock
+        /// (frameCount, time, realtimeSinceStartup) keeps running, as Unity's never restarts within a process.
+        /// </summary>
         public static void Reset()
         {
             foreach (var o in registry.ToArray()) if (!o.destroyed && !(o is Component)) DestroyNow(o);
             foreach (var o in registry.ToArray()) if (!o.destroyed) DestroyNow(o);
             registry.Clear(); gameObjects.Clear(); coroutines.Clear(); pendingDestroys.Clear(); endOfFrame.Clear();
             SceneManager.ResetScenes();
-            Time.frameCount = 0; Time.deltaTime = Time.unscaledDeltaTime = 0f;
-            Time.time64 = Time.unscaledTime64 = Time.realtime = 0d; Time.timeScale = 1f;
-            Random.InitState(0);
+            Random.Reseed();
             RenderTexture.active = null;
             InputSystem.Keyboard.current = new InputSystem.Keyboard();
         }
@@ -1045,7 +1010,6 @@ namespace UnityEngine
         {
             switch (co.waitingFor)
             {
-                case WaitForSeconds _: return Time.time64 >= co.resumeAt;
                 case WaitForSecondsRealtime _: return Time.realtime >= co.resumeAt;
                 case Coroutine inner: return inner.done;
                 default: return true;
@@ -1071,8 +1035,7 @@ namespace UnityEngine
                 if (current is Coroutine inner && inner.done) continue;
                 co.waitingFor = current;
                 co.yieldFrame = Time.frameCount;
-                if (current is WaitForSeconds ws) co.resumeAt = Time.time64 + ws.m_Seconds;
-                else if (current is WaitForSecondsRealtime wr) co.resumeAt = Time.realtime + wr.waitTime;
+                if (current is WaitForSecondsRealtime wr) co.resumeAt = Time.realtime + wr.waitTime;
                 else if (current is WaitForEndOfFrame) endOfFrame.Add(co);
                 return;
             }
@@ -1247,7 +1210,7 @@ namespace UnityEngine
         static readonly object Skip = new object();
 
         internal static bool SerializedField(FieldInfo f) =>
-            !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized && !f.Name.Contains('<') &&
+            !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsDefined(typeof(NonSerializedAttribute), false) && !f.Name.Contains('<') &&
             (f.IsPublic || f.GetCustomAttribute<SerializeField>() != null);
 
         /// <summary>Unity's serialisable field types: primitives, enums, strings, engine objects, [Serializable] types, arrays and lists of these.</summary>
@@ -1258,7 +1221,7 @@ namespace UnityEngine
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return SerializableType(type.GetGenericArguments()[0]);
             if (type.IsInterface || type.IsAbstract || typeof(Delegate).IsAssignableFrom(type)) return false;
             if (type.Namespace != null && type.Namespace.StartsWith("System")) return false;
-            return type.IsSerializable;
+            return type.IsDefined(typeof(SerializableAttribute), false);
         }
 
         static object CopyValue(object value, Type declared, Dictionary<Object, Object> map, int depth)

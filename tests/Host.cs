@@ -21,7 +21,11 @@ internal static class Host
     public static readonly List<string> Log = new();
     static bool loaded;
 
-    public static StandInWorld World(string moon = null, bool land = false)
+    /// <summary>
+    /// A fresh world on a new save folder. prepare runs before the world is built, with the save
+    /// folder in place (e.g. to write an existing save).
+    /// </summary>
+    public static StandInWorld World(string moon = null, bool land = false, string save = "LCSaveFile1", Action prepare = null)
     {
         EngineLoop.Reset();
         var folder = Path.Combine(Path.GetTempPath(), "tfq-tests-" + Guid.NewGuid().ToString("N"));
@@ -32,9 +36,21 @@ internal static class Host
             ManualLogSource.LineWritten += line => { lock (Log) Log.Add(line); };
             StandInLoader.Run(new[] { typeof(SaveIsolation) }, new[] { typeof(Plugin).Assembly });
         }
-        var world = StandInWorld.Build(folder);
+        prepare?.Invoke();
+        var world = StandInWorld.Build(folder, save);
         if (moon != null) { world.Route(moon); world.Frames(5); }
         if (land) { world.Land(); world.RunUntil(() => Director.Ready || Director.PreparationFailed, 6000); }
+        return world;
+    }
+
+    /// <summary>
+    /// Lands, waits for READY and walks the local player in, so the run is on.
+    /// </summary>
+    public static StandInWorld Run(string moon = "Experimentation")
+    {
+        var world = World(moon, land: true);
+        world.EnterBuilding();
+        world.Frames(5);
         return world;
     }
 

@@ -312,23 +312,17 @@ public class RoundManager : NetworkBehaviour
     }
 
     /// <summary>Spawns one outside enemy from the level's list at a random outside node.</summary>
-    public void SpawnEnemiesOutside()
-    {
-        var type = PickType(currentLevel.OutsideEnemies);
-        if (type == null || outsideAINodes.Length == 0) return;
-        var node = outsideAINodes[EnemySpawnRandom.Next(outsideAINodes.Length)];
-        SpawnEnemyGameObject(node.transform.position, 0f, -1, type);
-        currentOutsideEnemyPower += type.PowerLevel;
-    }
+    public void SpawnEnemiesOutside() => currentOutsideEnemyPower += SpawnAtOutsideNode(currentLevel.OutsideEnemies);
 
     /// <summary>Spawns one daytime enemy from the level's list at a random outside node.</summary>
-    public void SpawnDaytimeEnemiesOutside()
+    public void SpawnDaytimeEnemiesOutside() => currentDaytimeEnemyPower += SpawnAtOutsideNode(currentLevel.DaytimeEnemies);
+
+    float SpawnAtOutsideNode(List<SpawnableEnemyWithRarity> list)
     {
-        var type = PickType(currentLevel.DaytimeEnemies);
-        if (type == null || outsideAINodes.Length == 0) return;
+        int index = Pick(list, EnemySpawnRandom);
+        if (index < 0 || outsideAINodes.Length == 0) return 0f;
         var node = outsideAINodes[EnemySpawnRandom.Next(outsideAINodes.Length)];
-        SpawnEnemyGameObject(node.transform.position, 0f, -1, type);
-        currentDaytimeEnemyPower += type.PowerLevel;
+        return SpawnEnemyGameObject(node.transform.position, 0f, -1, list[index].enemyType).TryGet(out _) ? list[index].enemyType.PowerLevel : 0f;
     }
 
     /// <summary>Where weeds have grown today, one weed enemy comes out of them.</summary>
@@ -372,12 +366,6 @@ public class RoundManager : NetworkBehaviour
             if (roll < 0) return i;
         }
         return -1;
-    }
-
-    EnemyType PickType(List<SpawnableEnemyWithRarity> list)
-    {
-        int index = Pick(list, EnemySpawnRandom);
-        return index < 0 ? null : list[index].enemyType;
     }
 
     /// <summary>

@@ -1,7 +1,6 @@
 // Stand-in for the host game's day clock and weather: global time, the moon's time of day, the deadline, early-leave
 // votes, weather effects and meteor showers. Not the game's code; written from the plug-in's callers.
 using System;
-using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 

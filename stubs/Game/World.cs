@@ -309,18 +309,17 @@ public sealed class StandInWorld
         var ai = (EnemyAI)prefab.AddComponent(aiClass);
         ai.enemyType = type;
         ai.agent = prefab.AddComponent<NavMeshAgent>();
-        ai.eye = Child(prefab, "Eye", new Vector3(0f, 1.6f, 0f)).transform;
-        ai.creatureVoice = prefab.AddComponent<AudioSource>();
-        ai.creatureSFX = Child(prefab, "SFX", Vector3.zero).AddComponent<AudioSource>();
-        ai.creatureAnimator = Child(prefab, "Model", Vector3.zero).AddComponent<Animator>();
-        var controller = new RuntimeAnimatorController { name = aiClass.Name + "Animator" };
-        if (aiClass == typeof(LassoManAI)) controller.m_Clips = new[] { new AnimationClip { name = "BeginPulling", length = 2.1f } };
-        ai.creatureAnimator.runtimeAnimatorController = controller;
-        var body = Box(prefab, "Body", new Vector3(0f, 1f, 0f), new Vector3(1f, 2f, 1f), EnemyLayer, true);
-        body.gameObject.AddComponent<EnemyAICollisionDetect>().mainScript = ai;
+        if (ai is LassoManAI)
+        {
+            ai.creatureAnimator = Child(prefab, "Model", Vector3.zero).AddComponent<Animator>();
+            var clip = new AnimationClip { name = "BeginPulling", length = 2.1f };
+            ai.creatureAnimator.runtimeAnimatorController = new RuntimeAnimatorController { name = "LassoManAnimator", m_Clips = new[] { clip } };
+        }
+        // The mech's armour is a body collider on the enemy layer without a collision detector.
         if (aiClass == typeof(RadMechAI)) Box(prefab, "Armor", new Vector3(0f, 3f, 0f), new Vector3(2f, 2f, 2f), EnemyLayer);
         if (ai is JesterAI jester)
         {
+            jester.creatureSFX = prefab.AddComponent<AudioSource>();
             jester.farAudio = Child(prefab, "FarAudio", Vector3.zero).AddComponent<AudioSource>();
             jester.popGoesTheWeaselTheme = new AudioClip { name = "JesterTheme" };
             jester.popUpSFX = new AudioClip { name = "JesterPopUp" };
@@ -482,9 +481,6 @@ public sealed class StandInWorld
         }).ToArray();
         TimeOfDay.DisableAllWeather(true);
 
-        Child(systems, "SoundManager", Vector3.zero).AddComponent<SoundManager>();
-        var presets = Child(systems, "AudioReverbPresets", Vector3.zero).AddComponent<AudioReverbPresets>();
-        presets.audioPresets = Enumerable.Range(0, 3).Select(i => Child(presets.gameObject, "Preset" + i, Vector3.zero).AddComponent<AudioReverbTrigger>()).ToArray();
         QuickMenu = Child(systems, "QuickMenu", Vector3.zero).AddComponent<QuickMenuManager>();
         QuickMenu.menuContainer = Child(QuickMenu.gameObject, "MenuContainer", Vector3.zero);
         QuickMenu.menuContainer.SetActive(false);
@@ -538,7 +534,6 @@ public sealed class StandInWorld
         Terminal.cannotAffordNode = Asset<TerminalNode>("CannotAfford");
         Terminal.cannotAffordNode.displayText = "You could not afford these items!\n\n";
         Lever = Child(ship, "StartGameLever", new Vector3(3f, 1f, 2.5f)).AddComponent<StartMatchLever>();
-        Lever.leverAnimatorObject = Lever.gameObject.AddComponent<Animator>();
     }
 
     TextMeshProUGUI Text(GameObject parent, string name, string text, float size)
@@ -572,15 +567,11 @@ public sealed class StandInWorld
         hud.tipsPanelHeader = Text(container, "TipsHeader", "", 20f);
         hud.tipsPanelBody = Text(container, "TipsBody", "", 16f);
         hud.Clock = Child(container, "Clock", Vector3.zero);
-        hud.spectatingPlayerText = Text(container, "SpectatingText", "", 16f);
         hud.holdButtonToEndGameEarlyText = Text(container, "HoldEndGameText", "", 16f);
         hud.holdButtonToEndGameEarlyVotesText = Text(container, "HoldEndGameVotes", "", 14f);
         var meter = Child(container, "HoldEndGameMeter", Vector3.zero);
         hud.holdButtonToEndGameEarlyMeter = meter.AddComponent<Image>();
         meter.SetActive(false);
-        hud.HUDAnimator = container.AddComponent<Animator>();
-        hud.gameOverAnimator = Child(canvasObject, "GameOverScreen", Vector3.zero).AddComponent<Animator>();
-        hud.gasHelmetAnimator = Child(canvasObject, "GasHelmet", Vector3.zero).AddComponent<Animator>();
         Hud = hud;
     }
 
@@ -600,24 +591,11 @@ public sealed class StandInWorld
             var player = body.AddComponent<PlayerControllerB>();
             player.playerClientId = player.actualClientId = (ulong)i;
             player.playerUsername = "Player #" + i;
-            player.thisController = body.AddComponent<CharacterController>();
             player.gameplayCamera = Child(body, "PlayerCamera", new Vector3(0f, 1.6f, 0f)).AddComponent<Camera>();
             player.gameplayCamera.enabled = i == local;
             player.localItemHolder = Child(player.gameplayCamera.gameObject, "LocalItemHolder", new Vector3(0.3f, -0.3f, 0.5f)).transform;
             player.serverItemHolder = Child(body, "ServerItemHolder", new Vector3(0.3f, 1.2f, 0.4f)).transform;
-            var model = Child(body, "ScavengerModel", Vector3.zero);
-            player.playerBodyAnimator = model.AddComponent<Animator>();
-            player.thisPlayerModel = Child(model, "LOD1", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
-            player.thisPlayerModelArms = Child(player.gameplayCamera.gameObject, "Arms", Vector3.zero).AddComponent<SkinnedMeshRenderer>();
-            player.mapRadarDotAnimator = Child(body, "MapDot", Vector3.zero).AddComponent<Animator>();
-            player.mapRadarDirectionIndicator = Child(body, "MapDirection", Vector3.zero).AddComponent<MeshRenderer>();
-            player.helmetLight = Child(player.gameplayCamera.gameObject, "HelmetLight", Vector3.zero).AddComponent<Light>();
-            player.helmetLight.enabled = false;
-            player.nightVisionRadar = Child(body, "NightVision", Vector3.zero).AddComponent<Light>();
-            player.statusEffectAudio = Child(body, "StatusEffectAudio", Vector3.zero).AddComponent<AudioSource>();
             player.beamUpParticle = Child(body, "BeamUpParticle", Vector3.zero).AddComponent<ParticleSystem>();
-            player.localVisor = Child(body, "Visor", new Vector3(0f, 1.6f, 0.1f)).transform;
-            player.localVisorTargetPoint = Child(player.gameplayCamera.gameObject, "VisorTarget", new Vector3(0f, 0f, 0.1f)).transform;
             var voice = Child(body, "Voice", new Vector3(0f, 1.6f, 0f));
             voice.AddComponent<AudioSource>();
             voice.AddComponent<OccludeAudio>();
@@ -627,7 +605,6 @@ public sealed class StandInWorld
             if (i == local)
             {
                 player.activeAudioListener = Child(player.gameplayCamera.gameObject, "AudioListener", Vector3.zero).AddComponent<AudioListener>();
-                player.activeAudioReverbFilter = player.activeAudioListener.gameObject.AddComponent<AudioReverbFilter>();
                 player.cursorTip = cursorTip;
                 player.sprintMeterUI = sprint;
                 Round.activeCamera = player.gameplayCamera;
