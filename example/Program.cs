@@ -1,7 +1,8 @@
 // The start: does the host's part and no more. The stand-in loader runs the save-isolation patcher
 // (unless --no-patcher is given) and loads the plug-in; the stand-in world hosts a new save slot in a
 // folder of its own, routes to the moon, lands, walks the local player in through the main entrance,
-// runs frames until the run is on and the director has spawned, then leaves.
+// runs frames until the run is on and the director has spawned, then leaves: the lever stays locked
+// while the crew is inside, so the local player spends its lives and then, dead, asks to depart.
 using System;
 using System.IO;
 using System.Linq;
@@ -10,6 +11,7 @@ using TheFinalQuota;
 using TheFinalQuota.Patcher;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 var moon = args.FirstOrDefault(arg => !arg.StartsWith("--")) ?? "Experimentation";
 var folder = Path.Combine(Path.GetTempPath(), "tfq-example-" + Guid.NewGuid().ToString("N"));
@@ -24,8 +26,18 @@ world.Land();
 world.RunUntil(() => Director.Ready || Director.PreparationFailed, 60 * 100);
 world.EnterBuilding();
 world.RunUntil(() => Arena.Instance != null && Arena.Instance.Running && RoundManager.Instance.SpawnedEnemies.Count > 0, 60 * 120);
+world.Frames(30);
 Console.WriteLine("HUD:\n" + Hud());
 Console.WriteLine("Enemies: " + string.Join(", ", RoundManager.Instance.SpawnedEnemies.Select(enemy => enemy.GetType().Name)));
-world.Leave();
-world.Frames(60);
-Console.WriteLine("HUD after leaving:\n" + Hud());
+world.Lever.LeverAnimation();
+Console.WriteLine("Lever: " + HUDManager.Instance.tipsPanelBody.text);
+for (int life = 0; life < 10 && Arena.Instance.Running; life++)
+{
+    world.Local.KillPlayer(Vector3.zero);
+    world.Frames(60 * 9);
+}
+Console.WriteLine("Spectator: " + HUDManager.Instance.holdButtonToEndGameEarlyText.text);
+world.Hud.PingScan_performed(new InputAction.CallbackContext(InputActionPhase.Performed));
+world.RunUntil(() => world.Round.inShipPhase, 60 * 30);
+world.Frames(30);
+Console.WriteLine("HUD back in orbit:\n" + Hud());
