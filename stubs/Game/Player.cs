@@ -290,6 +290,7 @@ namespace GameNetcodeStuff
             bool inElevator = isInElevator, inShipRoom = isInHangarShipRoom;
             var parent = inElevator && round != null ? round.elevatorTransform : round != null ? round.propsContainer : null;
             var target = parent != null ? parent.InverseTransformPoint(position) : position;
+            item.isInFactory = isInsideFactory;
             SetObjectAsNoLongerHeld(inElevator, inShipRoom, target, item, (int)transform.eulerAngles.y);
         }
 
@@ -314,7 +315,6 @@ namespace GameNetcodeStuff
             dropObject.parentObject = null;
             dropObject.isInElevator = droppedInElevator;
             dropObject.isInShipRoom = droppedInShipRoom;
-            dropObject.isInFactory = isInsideFactory;
             dropObject.EnablePhysics(true);
             dropObject.startFallingPosition = dropObject.transform.localPosition;
             dropObject.targetFloorPosition = targetFloorPosition;
@@ -332,6 +332,7 @@ namespace GameNetcodeStuff
                 if (item == null || keepCurrentItem && item == currentlyHeldObjectServer) continue;
                 var parent = isInElevator && round != null ? round.elevatorTransform : round != null ? round.propsContainer : null;
                 var position = item.transform.position;
+                item.isInFactory = isInsideFactory;
                 SetObjectAsNoLongerHeld(isInElevator, isInHangarShipRoom, parent != null ? parent.InverseTransformPoint(position) : position, item);
                 if (!itemsFall) item.fallTime = 1f;
             }
