@@ -241,6 +241,8 @@ public sealed class StandInWorld
         SpikeTraps = MakeHazard("SpikeRoofTrap", typeof(SpikeRoofTrap), false, 2f);
 
         foreach (var type in EnemyClasses) EnemyTypes[type.Name] = MakeEnemy(type);
+        // Old Birds cannot die in the game; the plug-in makes them mortal on Artifice only.
+        EnemyTypes[nameof(RadMechAI)].canDie = false;
         var growth = EnemyTypes[nameof(CadaverGrowthAI)].enemyPrefab.GetComponent<CadaverGrowthAI>();
         growth.bloomEnemyType = EnemyTypes[nameof(CadaverBloomAI)];
         growth.backFlowersPrefab = Prefab("BackFlowers");
