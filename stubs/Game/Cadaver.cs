@@ -176,7 +176,7 @@ public class CadaverGrowthAI : EnemyAI
 }
 
 /// <summary>The bloom waits on standby until it bursts out of an infected player, then hunts; it dies to hits.</summary>
-public class CadaverBloomAI : EnemyAI
+public class CadaverBloomAI : MortalEnemyAI
 {
     public bool hasBurst;
 
@@ -209,11 +209,5 @@ public class CadaverBloomAI : EnemyAI
         if (agent != null) agent.Warp(start.middleOfShipNode.position);
         else transform.position = start.middleOfShipNode.position;
         SetEnemyOutside(true);
-    }
-
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
     }
 }

@@ -198,13 +198,6 @@ public class EnemyAI : NetworkBehaviour
     /// <summary>The base hit does no harm: species that can die lower their own HP in their override.</summary>
     public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
 
-    /// <summary>Lowers HP by the hit's force and kills at 0; used by the species that can die.</summary>
-    protected void TakeDamage(int force)
-    {
-        if (isEnemyDead || force <= 0) return;
-        enemyHP -= force;
-        if (enemyHP <= 0) KillEnemyOnOwnerClient();
-    }
 
     public void KillEnemyOnOwnerClient(bool overrideDestroy = false)
     {
@@ -331,6 +324,20 @@ public class EnemyAI : NetworkBehaviour
 }
 
 /// <summary>A collider on an enemy's body: a touching player reaches the enemy's OnCollideWithPlayer.</summary>
+/// <summary>
+/// The species that can die: each hit lowers HP by its force and kills at 0.
+/// </summary>
+public class MortalEnemyAI : EnemyAI
+{
+    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+        if (isEnemyDead || force <= 0) return;
+        enemyHP -= force;
+        if (enemyHP <= 0) KillEnemyOnOwnerClient();
+    }
+}
+
 public class EnemyAICollisionDetect : MonoBehaviour
 {
     public EnemyAI mainScript;

@@ -1,5 +1,5 @@
 // Stand-in for the host game's enemy species: each class overrides only what it does differently
-// from EnemyAI. Species that can die lower their HP in their own HitEnemy; the others take hits
+// from EnemyAI. Species that can die derive from MortalEnemyAI, whose HitEnemy lowers their HP; the others take hits
 // without harm. Plain state changes named by each method; written from the plug-in's callers.
 using GameNetcodeStuff;
 using UnityEngine;
@@ -126,7 +126,7 @@ public class RadMechAI : EnemyAI
     }
 }
 
-public class MouthDogAI : EnemyAI
+public class MouthDogAI : MortalEnemyAI
 {
     public override void Start() => base.Start();
 
@@ -140,12 +140,6 @@ public class MouthDogAI : EnemyAI
     {
         var player = MeetsStandardPlayerCollisionConditions(other);
         if (player != null) player.KillPlayer(Vector3.zero, true, CauseOfDeath.Mauling);
-    }
-
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
     }
 }
 
@@ -225,67 +219,43 @@ public class JesterAI : EnemyAI
     public void KillPlayerClientRpc(int playerId) => BeginKillAnimation(PlayerById(playerId), CauseOfDeath.Mauling);
 }
 
-public class NutcrackerEnemyAI : EnemyAI
+public class NutcrackerEnemyAI : MortalEnemyAI
 {
     public override void DoAIInterval()
     {
         HuntNearestPlayer(25f);
         base.DoAIInterval();
     }
-
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
 }
 
-public class HoarderBugAI : EnemyAI
+public class HoarderBugAI : MortalEnemyAI
 {
     public override void DoAIInterval()
     {
         HuntNearestPlayer(10f);
         base.DoAIInterval();
     }
-
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
 }
 
-public class SandSpiderAI : EnemyAI
+public class SandSpiderAI : MortalEnemyAI
 {
     public override void DoAIInterval()
     {
         HuntNearestPlayer(15f);
         base.DoAIInterval();
     }
-
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
 }
 
-public class CrawlerAI : EnemyAI
+public class CrawlerAI : MortalEnemyAI
 {
     public override void DoAIInterval()
     {
         HuntNearestPlayer(25f);
         base.DoAIInterval();
     }
-
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
 }
 
-public class FlowermanAI : EnemyAI
+public class FlowermanAI : MortalEnemyAI
 {
     public override void DoAIInterval()
     {
@@ -307,15 +277,9 @@ public class FlowermanAI : EnemyAI
     public void KillPlayerAnimationClientRpc(int playerObjectId) => BeginKillAnimation(PlayerById(playerObjectId), CauseOfDeath.Strangulation);
 
     public void FinishKillAnimation(bool carryingBody = false) => CancelSpecialAnimationWithPlayer();
-
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
 }
 
-public class MaskedPlayerEnemy : EnemyAI
+public class MaskedPlayerEnemy : MortalEnemyAI
 {
     public override void DoAIInterval()
     {
@@ -337,12 +301,6 @@ public class MaskedPlayerEnemy : EnemyAI
     public void KillPlayerAnimationClientRpc(int playerObjectId) => BeginKillAnimation(PlayerById(playerObjectId), CauseOfDeath.Strangulation);
 
     public void FinishKillAnimation(bool killedPlayer = false) => CancelSpecialAnimationWithPlayer();
-
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
 }
 
 /// <summary>The giant grabs a touching player and takes hits without harm.</summary>
@@ -365,7 +323,7 @@ public class ForestGiantAI : EnemyAI
 }
 
 /// <summary>The bush wolf lives at the biggest weed patch and heads there when it starts.</summary>
-public class BushWolfEnemy : EnemyAI
+public class BushWolfEnemy : MortalEnemyAI
 {
     public override void Start()
     {
@@ -373,24 +331,13 @@ public class BushWolfEnemy : EnemyAI
         var mold = FindObjectOfType<MoldSpreadManager>();
         if (mold != null) SetDestinationToPosition(mold.mostHiddenPosition);
     }
-
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
 }
 
 /// <summary>The butler dies to hits and releases its bees where its body lies.</summary>
-public class ButlerEnemyAI : EnemyAI
+public class ButlerEnemyAI : MortalEnemyAI
 {
     public EnemyType butlerBeesEnemyType;
 
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
 
     public override void KillEnemy(bool destroy = false)
     {
@@ -408,38 +355,10 @@ public class SpringManAI : EnemyAI { }
 public class SandWormAI : EnemyAI { }
 public class BlobAI : EnemyAI { }
 
-public class PufferAI : EnemyAI
-{
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
-}
+public class PufferAI : MortalEnemyAI { }
 
-public class ClaySurgeonAI : EnemyAI
-{
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
-}
+public class ClaySurgeonAI : MortalEnemyAI { }
 
-public class CaveDwellerAI : EnemyAI
-{
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
-}
+public class CaveDwellerAI : MortalEnemyAI { }
 
-public class CentipedeAI : EnemyAI
-{
-    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
-    {
-        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
-        TakeDamage(force);
-    }
-}
+public class CentipedeAI : MortalEnemyAI { }
