@@ -219,6 +219,8 @@ public class DirectorTests
         Assert.False(lasso.isEnemyDead);
         lasso.HitEnemy(1, local);
         Assert.True(lasso.isEnemyDead);
+        // Its death passes the kill credit although its own KillEnemy is skipped.
+        Assert.Equal(1, Arena.Instance.Players[0].Kills);
     }
 
     [Fact] // J22 Old Birds
@@ -237,6 +239,7 @@ public class DirectorTests
         mech.HitEnemy(5, world.Local);
         Assert.True(mech.isEnemyDead && !mech.agent.enabled);
         Assert.False(shared.canDie);
+        Assert.Equal(1, Arena.Instance.Players[0].Kills);
 
         world = Host.World("Experimentation", true);
         var elsewhere = Place<RadMechAI>(world, new Vector3(40f, 0f, 40f));
