@@ -25,6 +25,20 @@ public class DoorsHudClockTests
         return Object.FindObjectsOfType<ShipTeleporter>().Single(t => t.isInverseTeleporter == inverse);
     }
 
+    /// <summary>
+    /// Neither the main door nor the inverse teleporter lets the local player in; the door shows the tip.
+    /// </summary>
+    static void ShutOut(StandInWorld world, ShipTeleporter inverse, string tip)
+    {
+        world.EnterBuilding();
+        Assert.False(world.Local.isInsideFactory);
+        Assert.Contains(tip, world.Hud.tipsPanelBody.text);
+        Assert.False(inverse.CanUseInverseTeleporter());
+        inverse.PressTeleportButtonOnLocalClient();
+        world.Frames(2);
+        Assert.False(world.Local.isInsideFactory);
+    }
+
     static void Ack(ulong sender, ulong client, int run) =>
         NetworkManager.Singleton.CustomMessagingManager.Deliver(sender, "TFQ09", JsonUtility.ToJson(new Envelope
             { Kind = "director-ack", Payload = "{\"runId\":" + run + ",\"clientId\":" + client + "}", Run = run }));
@@ -40,13 +54,7 @@ public class DoorsHudClockTests
         var inverse = Teleporter(world, true);
         world.Frames(130); // door tips are throttled to one per 2 s
         world.Land();
-        world.EnterBuilding();
-        Assert.False(world.Local.isInsideFactory);
-        Assert.Contains("Wait for READY", world.Hud.tipsPanelBody.text);
-        Assert.False(inverse.CanUseInverseTeleporter());
-        inverse.PressTeleportButtonOnLocalClient();
-        world.Frames(2);
-        Assert.False(world.Local.isInsideFactory);
+        ShutOut(world, inverse, "Wait for READY");
 
         Assert.True(world.RunUntil(() => Director.Ready, 6000));
         Assert.True(inverse.CanUseInverseTeleporter());
@@ -79,13 +87,7 @@ public class DoorsHudClockTests
         world.Frames(130); // door tips are throttled to one per 2 s
         world.Land();
         Assert.True(world.RunUntil(() => Director.Ready, 6000));
-        world.EnterBuilding();
-        Assert.False(world.Local.isInsideFactory);
-        Assert.Contains("ARTIFICE: no interior", world.Hud.tipsPanelBody.text);
-        Assert.False(inverse.CanUseInverseTeleporter());
-        inverse.PressTeleportButtonOnLocalClient();
-        world.Frames(2);
-        Assert.False(world.Local.isInsideFactory);
+        ShutOut(world, inverse, "ARTIFICE: no interior");
     }
 
     [Fact]
