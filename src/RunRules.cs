@@ -15,8 +15,8 @@ public sealed class Runner
 }
 
 /// <summary>
-/// Lives, respawns, kills and streaks of one run. Example: with 3 lives, a first death leaves 2
-/// and a pending respawn; the third death marks the runner Dead.
+/// Lives, respawns, kills and streaks of one run. Example: with 3 lives, a first death leaves 2,
+/// the runner Dead with a pending respawn; the third death leaves it Dead with none pending.
 /// </summary>
 public sealed class RunRules
 {
@@ -45,31 +45,31 @@ public sealed class RunRules
     }
 
     /// <summary>
-    /// One life lost and the streak reset. True when a life remains (a respawn is pending), false
-    /// when the runner is out. A runner already waiting for its respawn loses nothing more, since
-    /// Arena reports the same death every frame until the revive.
+    /// One life lost, the streak reset and the runner marked Dead. True when a life remains (a
+    /// respawn is pending), false when the runner is out. A runner already Dead loses nothing more.
     /// </summary>
     public bool Die(int player)
     {
-        if (!Players.TryGetValue(player, out var row) || row.Dead || row.Pending) return false;
-        row.Lives = Math.Max(0, row.Lives - 1); row.Streak = 0;
-        if (row.Lives > 0) { row.Pending = true; return true; }
-        row.Pending = false; row.Dead = true;
-        return false;
+        if (!Players.TryGetValue(player, out var row) || row.Dead) return false;
+        row.Lives = Math.Max(0, row.Lives - 1); row.Streak = 0; row.Dead = true;
+        return row.Pending = row.Lives > 0;
     }
 
     /// <summary>
-    /// A pending runner comes back on its next life: life 1 becomes life 2.
+    /// A pending runner comes back alive on its next life: life 1 becomes life 2.
     /// </summary>
     public void Revive(int player)
     {
         if (!Players.TryGetValue(player, out var row) || !row.Pending) return;
-        row.Pending = false; row.LifeId++;
+        row.Pending = row.Dead = false; row.LifeId++;
     }
 
+    /// <summary>
+    /// An entered runner that is alive or waiting for its respawn.
+    /// </summary>
     public bool HasSurvivors
     {
-        get { foreach (var row in Players.Values) if (row.Entered && !row.Dead) return true; return false; }
+        get { foreach (var row in Players.Values) if (row.Entered && (!row.Dead || row.Pending)) return true; return false; }
     }
 
     /// <summary>

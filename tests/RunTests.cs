@@ -89,11 +89,14 @@ public class RunTests
         Assert.True(Me.Entered);
         Assert.Equal(3, Me.Lives);
 
+        int logged = Host.Log.Count;
         Die(world);
         Assert.Equal(2, Me.Lives);
-        Assert.True(Me.Pending);
+        Assert.True(Me.Dead && Me.Pending);
         world.Frames(60 * 2);
-        Assert.True(world.Local.isPlayerDead);
+        Assert.True(world.Local.isPlayerDead && Arena.Instance.Running);
+        // One death is handled once: one line, not one a frame.
+        Assert.Single(Host.Log.Skip(logged), line => line.Contains("TFQ death"));
         world.Frames(60 * 2);
         Assert.False(world.Local.isPlayerDead);
         Assert.Equal(2, Me.LifeId);
