@@ -2,7 +2,8 @@
 // (unless --no-patcher is given) and loads the plug-in; the stand-in world hosts a new save slot in a
 // folder of its own, routes to the moon, lands, walks the local player in through the main entrance,
 // runs frames until the run is on and the director has spawned, then leaves: the lever stays locked
-// while the crew is inside, so the local player spends its lives and then, dead, asks to depart.
+// while the crew is inside, so the local player spends its lives, and with the whole crew dead the
+// ship leaves by itself.
 using System;
 using System.IO;
 using System.Linq;
@@ -11,7 +12,6 @@ using TheFinalQuota;
 using TheFinalQuota.Patcher;
 using TMPro;
 using UnityEngine;
-using UnityEngine.InputSystem;
 
 var moon = args.FirstOrDefault(arg => !arg.StartsWith("--")) ?? "Experimentation";
 var folder = Path.Combine(Path.GetTempPath(), "tfq-example-" + Guid.NewGuid().ToString("N"));
@@ -36,8 +36,6 @@ for (int life = 0; life < 10 && Arena.Instance.Running; life++)
     world.Local.KillPlayer(Vector3.zero);
     world.Frames(60 * 9);
 }
-Console.WriteLine("Spectator: " + HUDManager.Instance.holdButtonToEndGameEarlyText.text);
-world.Hud.PingScan_performed(new InputAction.CallbackContext(InputActionPhase.Performed));
-world.RunUntil(() => world.Round.inShipPhase, 60 * 30);
+Console.WriteLine("Ship back in orbit by itself: " + world.RunUntil(() => world.Round.inShipPhase, 60 * 30));
 world.Frames(30);
 Console.WriteLine("HUD back in orbit:\n" + Hud());

@@ -1,7 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects: one process is one peer; named messages, spawn ids and ownership are real.
 // Not the library's code; written from the plug-in's callers. Stand-in calls for tests and the host:
 // NetworkManager.StandInClientId (the id StartClient takes), NetworkManager.ConnectClient (another client asks to join;
-// NetworkManager.DisconnectClient lets it leave), CustomMessagingManager.Outbox (messages sent to other peers) and CustomMessagingManager.Deliver (a message from another peer).
+// NetworkManager.DisconnectClient lets it leave), CustomMessagingManager.Outbox (messages sent to other peers), CustomMessagingManager.Deliver (a message from another peer)
+// and CustomMessagingManager.DeliverSpawn (on a client, an object the server spawned).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -29,6 +30,7 @@ namespace Unity.Netcode
         readonly List<ulong> connectedClientsIds = new List<ulong>();
         public IReadOnlyList<ulong> ConnectedClientsIds => connectedClientsIds;
 
+        public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;
         public Action<ConnectionApprovalRequest, ConnectionApprovalResponse> ConnectionApprovalCallback;
 
@@ -89,7 +91,11 @@ namespace Unity.Netcode
             if (!IsServer) throw new InvalidOperationException("Only the server accepts client connections.");
             var response = new ConnectionApprovalResponse { Approved = ConnectionApprovalCallback == null };
             ConnectionApprovalCallback?.Invoke(new ConnectionApprovalRequest { ClientNetworkId = clientId, Payload = payload ?? Array.Empty<byte>() }, response);
-            if (response.Approved && !response.Pending && !connectedClientsIds.Contains(clientId)) connectedClientsIds.Add(clientId);
+            if (response.Approved && !response.Pending && !connectedClientsIds.Contains(clientId))
+            {
+                connectedClientsIds.Add(clientId);
+                OnClientConnectedCallback?.Invoke(clientId);
+            }
             return response;
         }
 
@@ -189,6 +195,16 @@ namespace Unity.Netcode
         {
             if (handlers.TryGetValue(name, out var handler)) handler(sender, new FastBufferReader(new List<string> { text }));
         }
+
+        /// <summary>
+        /// Stand-in: on a client, the server's spawn (or ownership change) of this object arrives; it is spawned here
+        /// with the server's id and owner.
+        /// </summary>
+        public void DeliverSpawn(NetworkObject networkObject, ulong networkObjectId, ulong ownerClientId)
+        {
+            if (manager.IsServer) throw new InvalidOperationException("The server spawns its objects itself.");
+            networkObject.SpawnedByServer(manager, networkObjectId, ownerClientId);
+        }
     }
 
     public struct FastBufferWriter : IDisposable
@@ -264,6 +280,14 @@ namespace Unity.Netcode
         }
 
         internal void MarkDespawned() => IsSpawned = false;
+
+        internal void SpawnedByServer(NetworkManager manager, ulong networkObjectId, ulong ownerClientId)
+        {
+            NetworkObjectId = networkObjectId;
+            OwnerClientId = ownerClientId;
+            IsSpawned = true;
+            manager.SpawnManager.SpawnedObjects[networkObjectId] = this;
+        }
 
         public void ChangeOwnership(ulong newOwnerClientId)
         {

@@ -197,6 +197,7 @@ public class DirectorTests
     public void LassoManTargetsInItsConeAndStranglesInPulls()
     {
         var world = Host.World("Experimentation", true);
+        Host.Connect(world, 1);
         world.EnterBuilding();
         world.EnterBuilding(1);
         var local = world.Local;

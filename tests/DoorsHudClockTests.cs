@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using TMPro;
 using Unity.Netcode;
@@ -43,9 +42,6 @@ public class DoorsHudClockTests
         NetworkManager.Singleton.CustomMessagingManager.Deliver(sender, "TFQ09", JsonUtility.ToJson(new Envelope
             { Kind = "director-ack", Payload = "{\"runId\":" + run + ",\"clientId\":" + client + "}", Run = run }));
 
-    static void ConnectSecondClient(StandInWorld world) =>
-        Assert.True(world.Network.ConnectClient(1, Encoding.ASCII.GetBytes("50,TFQ09")).Approved);
-
     [Fact]
     public void DoorsAndInverseTeleporterWaitForReadyRegisterRunnersAndSealExits()
     {
@@ -57,6 +53,7 @@ public class DoorsHudClockTests
         ShutOut(world, inverse, "Wait for READY");
 
         Assert.True(world.RunUntil(() => Director.Ready, 6000));
+        Host.Connect(world, 1);
         Assert.True(inverse.CanUseInverseTeleporter());
         inverse.PressTeleportButtonOnLocalClient();
         world.Frames(2);
@@ -180,7 +177,7 @@ public class DoorsHudClockTests
     public void ReadyWaitsForEveryConnectedPeersOwnAck()
     {
         var world = Host.World("Vow");
-        ConnectSecondClient(world);
+        Host.Connect(world, 1);
         world.Land();
         world.Frames(600);
         Assert.False(Director.Ready);
@@ -198,7 +195,7 @@ public class DoorsHudClockTests
     public void PreparationTimeoutFailsAndUnlocksTheLever()
     {
         var world = Host.World("Vow");
-        ConnectSecondClient(world);
+        Host.Connect(world, 1);
         world.Land();
         world.Frames(160, .5f);
         Assert.False(Director.PreparationFailed);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using TheFinalQuota;
@@ -53,6 +54,10 @@ internal static class Host
         world.Frames(5);
         return world;
     }
+
+    /// <summary>A client with the plug-in's mark joins the host and takes the player slot of its id.</summary>
+    public static void Connect(StandInWorld world, ulong client) =>
+        Assert.True(world.Network.ConnectClient(client, Encoding.ASCII.GetBytes("50,TFQ09")).Approved);
 
     public static bool Logged(string text) { lock (Log) return Log.Exists(line => line.Contains(text)); }
 }

@@ -178,8 +178,6 @@ public class RunTests
     public void DepartureWaitsForTheComplexAndLeavesWhenAllAreDead()
     {
         var world = Host.World("Experimentation", land: true);
-        // Solo session: the other slots are not connected.
-        foreach (var other in world.Players.Skip(1)) other.isPlayerControlled = false;
         world.Lever.LeverAnimation();
         world.Frames(2);
         Assert.False(world.Round.shipIsLeaving);
@@ -199,6 +197,9 @@ public class RunTests
     public void DeadPlayersScanAsksToLeaveOnceTheComplexIsClear()
     {
         var world = Host.World("Experimentation", land: true);
+        // Player 2 stays alive in the ship, so the ship does not leave by itself.
+        Host.Connect(world, 1);
+        Host.Connect(world, 2);
         world.EnterBuilding(1);
         world.Frames(2);
         Die(world);

@@ -21,7 +21,7 @@ namespace GameNetcodeStuff
 
         public int health = 100;
         public bool isPlayerDead;
-        public bool isPlayerControlled = true;
+        public bool isPlayerControlled;
         public CauseOfDeath causeOfDeath;
         public bool criticallyInjured;
         public bool hasBeenCriticallyInjured;

@@ -77,10 +77,15 @@ public class StartOfRound : NetworkBehaviour
 
     void Awake() { Instance = this; }
 
-    /// <summary>The host routes to the saved moon, rolls the weather and brings back the items saved in the ship.</summary>
+    /// <summary>
+    /// The host routes to the saved moon, rolls the weather, brings back the items saved in the ship and hands player
+    /// slots to the clients that connect.
+    /// </summary>
     void Start()
     {
         if (!IsServer || GameNetworkManager.Instance == null) return;
+        NetworkManager.OnClientConnectedCallback += OnClientConnect;
+        NetworkManager.OnClientDisconnectCallback += OnClientDisconnect;
         string file = GameNetworkManager.Instance.currentSaveFileName;
         ChangeLevel(ES3.Load("CurrentPlanetID", file, currentLevelID));
         if (TimeOfDay.Instance != null)
@@ -95,7 +100,25 @@ public class StartOfRound : NetworkBehaviour
         if (IsServer && !inShipPhase && shipHasLanded && !shipIsLeaving && allPlayersDead) ShipLeaveAutomatically();
     }
 
-    public void OnDestroy() { if (Instance == this) Instance = null; }
+    public void OnDestroy()
+    {
+        if (Instance == this) Instance = null;
+        if (NetworkManager == null) return;
+        NetworkManager.OnClientConnectedCallback -= OnClientConnect;
+        NetworkManager.OnClientDisconnectCallback -= OnClientDisconnect;
+    }
+
+    void OnClientConnect(ulong clientId) => HoldPlayerSlot(clientId, true);
+
+    void OnClientDisconnect(ulong clientId) => HoldPlayerSlot(clientId, false);
+
+    /// <summary>A slot is controlled only while the client of its id holds it; one left mid-game stays disconnected.</summary>
+    void HoldPlayerSlot(ulong clientId, bool held)
+    {
+        foreach (var player in allPlayerScripts)
+            if (player != null && player.actualClientId == clientId) { player.isPlayerControlled = held; player.disconnectedMidGame = !held; }
+        livingPlayers = allPlayerScripts.Count(player => player != null && player.isPlayerControlled && !player.isPlayerDead);
+    }
 
     /// <summary>Routes the ship to another moon (in orbit only).</summary>
     public void ChangeLevel(int levelID)
@@ -114,15 +137,28 @@ public class StartOfRound : NetworkBehaviour
     public void StartGame()
     {
         if (!IsServer || !inShipPhase || currentLevel == null) return;
+        Land(UnityEngine.Random.Range(1, 100000000));
+    }
+
+    /// <summary>Stand-in: on a client, the host's landing calls arrive with the host's map seed and land the routed moon.</summary>
+    public void LandAsClient(int hostMapSeed)
+    {
+        if (!IsServer && inShipPhase && currentLevel != null) Land(hostMapSeed);
+    }
+
+    /// <summary>Every peer generates the level from the map seed and bakes its navmesh; the host also fills it.</summary>
+    void Land(int mapSeed)
+    {
         inShipPhase = false;
         shipHasLanded = false;
         shipIsLeaving = false;
         allPlayersDead = false;
-        randomMapSeed = UnityEngine.Random.Range(1, 100000000);
+        randomMapSeed = mapSeed;
         if (!SceneManager.GetSceneByName(currentLevel.sceneName).IsValid()) SceneManager.LoadScene(currentLevel.sceneName, LoadSceneMode.Additive);
         if (TimeOfDay.Instance != null) TimeOfDay.Instance.BeginDay(currentLevel);
         var round = RoundManager.Instance;
-        round.LoadNewLevel(randomMapSeed, currentLevel);
+        if (IsServer) round.LoadNewLevel(randomMapSeed, currentLevel);
+        else round.GenerateNewLevelClientRpc(randomMapSeed, currentLevelID);
         round.SpawnMapObjects();
         round.SpawnOutsideHazards();
         round.SetLevelObjectVariables();
@@ -180,7 +216,8 @@ public class StartOfRound : NetworkBehaviour
         for (int i = 0; i < allPlayerScripts.Length; i++)
         {
             var player = allPlayerScripts[i];
-            if (player == null || player.disconnectedMidGame) continue;
+            // Slots nobody holds stay empty.
+            if (player == null || player.disconnectedMidGame || !player.isPlayerControlled && !player.isPlayerDead) continue;
             if (player.isPlayerDead) player.DropAllHeldItems();
             player.isPlayerDead = false;
             player.isPlayerControlled = true;

@@ -107,7 +107,10 @@ public sealed class StandInWorld
         Frames(1);
     }
 
-    /// <summary>Joins a host as a client: the connection starts a frame later. The round is built unspawned.</summary>
+    /// <summary>
+    /// Joins a host as a client: the connection starts a frame later. The round is built with the crew spawned as the
+    /// host spawned it; the other objects the host spawns reach this client through CustomMessagingManager.DeliverSpawn.
+    /// </summary>
     public void Join()
     {
         Game.StartClient();
@@ -138,8 +141,15 @@ public sealed class StandInWorld
     /// <summary>Routes the ship to the moon (in orbit).</summary>
     public void Route(string moon) => Round.ChangeLevel(Level(moon).levelID);
 
-    /// <summary>Lands on the routed moon through StartOfRound.StartGame.</summary>
-    public void Land() => Round.StartGame();
+    /// <summary>
+    /// Lands on the routed moon: the host through StartOfRound.StartGame, a client as the host's landing reaches it, with
+    /// the host's map seed.
+    /// </summary>
+    public void Land(int hostMapSeed = 1)
+    {
+        if (Network.IsServer) Round.StartGame();
+        else Round.LandAsClient(hostMapSeed);
+    }
 
     /// <summary>A player goes in through the door with that entrance id: the local player uses it, others by RPC.</summary>
     public void EnterBuilding(int player = 0, int entranceId = 0)
@@ -577,7 +587,10 @@ public sealed class StandInWorld
         Hud = hud;
     }
 
-    /// <summary>Four players in the ship: this peer's own is the one of its client id; as host each is owned by its client id.</summary>
+    /// <summary>
+    /// Four player slots in the ship, each owned by the client of its id; this peer's own is the one of its client id.
+    /// A slot is controlled while held: the host's own at first, and on a client its own and the host's.
+    /// </summary>
     void BuildPlayers()
     {
         int local = Network.IsListening && Network.LocalClientId < 4 ? (int)Network.LocalClientId : 0;
@@ -614,14 +627,16 @@ public sealed class StandInWorld
             Players[i] = player;
         }
         Round.allPlayerScripts = Players;
-        Round.livingPlayers = Players.Length;
+        Players[0].isPlayerControlled = Players[local].isPlayerControlled = true;
+        Round.livingPlayers = local == 0 ? 1 : 2;
         Game.localPlayerController = Players[local];
-        if (Network.IsServer)
-            for (int i = 0; i < Players.Length; i++)
-            {
-                var network = Players[i].GetComponent<NetworkObject>();
-                network.Spawn(false);
-                network.ChangeOwnership((ulong)i);
-            }
+        for (int i = 0; i < Players.Length; i++)
+        {
+            var network = Players[i].GetComponent<NetworkObject>();
+            // The host spawns its crew first, so the players hold ids 1 to 4 on every peer.
+            if (!Network.IsServer) { Network.CustomMessagingManager.DeliverSpawn(network, (ulong)i + 1, (ulong)i); continue; }
+            network.Spawn(false);
+            network.ChangeOwnership((ulong)i);
+        }
     }
 }
