@@ -234,7 +234,7 @@ namespace GameNetcodeStuff
             if (round == null || playerId < 0 || playerId >= round.allPlayerScripts.Length) return;
             var player = round.allPlayerScripts[playerId];
             if (player != null && !player.isPlayerDead) player.Die(spawnBody, (CauseOfDeath)causeOfDeath, deathAnimation, positionOffset);
-            round.livingPlayers = round.allPlayerScripts.Count(p => p != null && p.isPlayerControlled && !p.isPlayerDead);
+            round.CountLivingPlayers();
             round.allPlayersDead = round.livingPlayers == 0;
         }
 

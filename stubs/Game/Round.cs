@@ -117,8 +117,12 @@ public class StartOfRound : NetworkBehaviour
     {
         foreach (var player in allPlayerScripts)
             if (player != null && player.actualClientId == clientId) { player.isPlayerControlled = held; player.disconnectedMidGame = !held; }
-        livingPlayers = allPlayerScripts.Count(player => player != null && player.isPlayerControlled && !player.isPlayerDead);
+        CountLivingPlayers();
     }
+
+    /// <summary>livingPlayers becomes the number of controlled players that are alive.</summary>
+    internal void CountLivingPlayers() =>
+        livingPlayers = allPlayerScripts.Count(player => player != null && player.isPlayerControlled && !player.isPlayerDead);
 
     /// <summary>Routes the ship to another moon (in orbit only).</summary>
     public void ChangeLevel(int levelID)
@@ -228,7 +232,7 @@ public class StartOfRound : NetworkBehaviour
             if (player.deadBody != null) { Destroy(player.deadBody.gameObject); player.deadBody = null; }
             if (i < playerSpawnPositions.Length && playerSpawnPositions[i] != null) player.TeleportPlayer(playerSpawnPositions[i].position);
         }
-        livingPlayers = allPlayerScripts.Count(player => player != null && player.isPlayerControlled && !player.isPlayerDead);
+        CountLivingPlayers();
         allPlayersDead = false;
     }
 

@@ -628,7 +628,7 @@ public sealed class StandInWorld
         }
         Round.allPlayerScripts = Players;
         Players[0].isPlayerControlled = Players[local].isPlayerControlled = true;
-        Round.livingPlayers = local == 0 ? 1 : 2;
+        Round.CountLivingPlayers();
         Game.localPlayerController = Players[local];
         for (int i = 0; i < Players.Length; i++)
         {
