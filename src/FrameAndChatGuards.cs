@@ -109,10 +109,10 @@ public sealed class QuotaHud : MonoBehaviour
             SetMonitor(start.deadlineMonitorText, "YOUR LAST LIFE");
         }
         // The poster refreshes once per second on its own timer, and also when the HUD block above
-        // is skipped.
+        // is skipped. It is built only once the HUD manager exists, since it takes its font.
         if (Time.realtimeSinceStartup < nextPoster) return;
         nextPoster = Time.realtimeSinceStartup + 1f;
-        if (poster == null) CreatePoster();
+        if (poster == null && HUDManager.Instance != null) CreatePoster();
         if (poster != null)
             poster.text = "THE FINAL QUOTA\n<size=70%>EMPLOYEE RECORDS</size>\n\n" + Arena.Instance.RecordText;
         }
