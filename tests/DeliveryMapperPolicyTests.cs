@@ -24,7 +24,7 @@ public class DeliveryMapperPolicyTests
         return item;
     }
 
-    // J18 + SupplySlots
+    // Direct delivery and SupplySlots
     [Fact]
     public void PurchasesLandOnSupplySlotsAndTheReturnTeleporterIsNotSold()
     {
@@ -58,7 +58,7 @@ public class DeliveryMapperPolicyTests
         Assert.Equal(199940 - 375, terminal.groupCredits);
     }
 
-    // J18: courier skipped, bad orders kept, music drop ship
+    // Direct delivery: courier skipped, bad orders kept, music drop ship
     [Fact]
     public void LandedShipSkipsTheCourierAndFliesTheSeededMusicDropShip()
     {
@@ -81,7 +81,7 @@ public class DeliveryMapperPolicyTests
         Assert.True(world.Dropship.deliveringOrder);
     }
 
-    // J19
+    // Door delivery
     [Fact]
     public void HeldItemGoesFromAnInsideDoorToTheShipWithT()
     {
@@ -108,7 +108,7 @@ public class DeliveryMapperPolicyTests
         Assert.True(world.Round.shipInnerRoomBounds.bounds.Contains(shovel.transform.position + Vector3.up * .15f));
     }
 
-    // J20
+    // Mapper
     [Fact]
     public void MapperIsSoldAtFixedPriceSnapshotsOnUseAndKeepsItsBattery()
     {
@@ -138,7 +138,7 @@ public class DeliveryMapperPolicyTests
         Assert.Equal(.37f, device.insertedBattery.charge);
     }
 
-    // J20 rules
+    // Mapper rules
     [Fact]
     public void MapperPolicyRoundsBatteryAndBindsTheShopOnce()
     {
@@ -158,7 +158,7 @@ public class DeliveryMapperPolicyTests
         Assert.Equal(3, items.Count);
     }
 
-    // J26
+    // The public rules
     [Fact]
     public void DepartureCompanyCreditDoorAndDeliveryRules()
     {

@@ -24,7 +24,7 @@ public class DirectorTests
     static string[] Kinds(StandInWorld world) =>
         world.RoundManager.SpawnedEnemies.Where(e => e != null).Select(e => e.GetType().Name).ToArray();
 
-    [Theory] // J11
+    [Theory]
     [InlineData("Experimentation", "NutcrackerEnemyAI")]
     [InlineData("Vow", "CadaverGrowthAI NutcrackerEnemyAI")]
     [InlineData("Titan", "CadaverGrowthAI NutcrackerEnemyAI")]
@@ -47,7 +47,7 @@ public class DirectorTests
         Assert.All(world.RoundManager.SpawnedEnemies, e => Assert.True(!e.isOutside && e.transform.position.y < -90f));
     }
 
-    [Fact] // J11 spawn guard, ghosts and excluded species
+    [Fact] // spawn guard, ghosts and excluded species
     public void StraySpawnsAreRefusedAndGhostsOrExcludedSpeciesRemoved()
     {
         var world = Host.World("Experimentation", true);
@@ -64,7 +64,7 @@ public class DirectorTests
         Assert.True(kept.NetworkObject.IsSpawned);
     }
 
-    [Theory] // J12
+    [Theory]
     [InlineData("Experimentation", "MouthDogAI ForestGiantAI MouthDogAI ForestGiantAI SandWormAI RadMechAI")]
     [InlineData("Artifice", "RadMechAI RadMechAI RadMechAI RadMechAI")]
     public void OutdoorAssaultFollowsItsOpening(string moon, string opening)
@@ -82,7 +82,7 @@ public class DirectorTests
         Assert.All(world.RoundManager.SpawnedEnemies, e => Assert.True(e.isOutside && e.transform.position.y > -1f));
     }
 
-    [Fact] // J13
+    [Fact]
     public void JesterExplodesInsteadOfChasingAndKillsNearbyEnemiesForNobody()
     {
         var world = Host.World("Experimentation", true);
@@ -114,7 +114,7 @@ public class DirectorTests
         Assert.Equal(1, Arena.Instance.Players.Values.Sum(r => r.Kills));
     }
 
-    [Theory] // J13 blast rule
+    [Theory] // blast rule
     [InlineData(8f, 200)]
     [InlineData(10f, 50)]
     [InlineData(11.99f, 1)]
@@ -122,7 +122,7 @@ public class DirectorTests
     public void BlastDamageFallsLinearlyFromEightToTwelveMetres(float distance, int damage) =>
         Assert.Equal(damage, MoonPolicy.ExplosionDamage(distance));
 
-    [Fact] // J14
+    [Fact]
     public void CompanyExpeditionRunsInASealedFactoryWithAllowedSpeciesOnly()
     {
         var world = Host.World("Gordion");
@@ -157,7 +157,7 @@ public class DirectorTests
         Assert.Same(flows, level.dungeonFlowTypes);
     }
 
-    [Fact] // J14 growth and bloom rules, infested remains
+    [Fact] // growth and bloom rules, infested remains
     public void GrowthIsBoundedAndInfectsOnlyInsidePlayers()
     {
         var world = Host.World("Vow", true);
@@ -179,7 +179,7 @@ public class DirectorTests
         Assert.True(growth.playerInfections[0].infected);
     }
 
-    [Fact] // J14 indoor bush-wolf patch
+    [Fact] // indoor bush-wolf patch
     public void BushWolfGetsAPinnedIndoorWeedPatch()
     {
         var world = Host.World("Vow", true);
@@ -193,7 +193,7 @@ public class DirectorTests
         Assert.Equal(center, world.Mold.aggressivePosition);
     }
 
-    [Fact] // J21
+    [Fact]
     public void LassoManTargetsInItsConeAndStranglesInPulls()
     {
         var world = Host.World("Experimentation", true);
@@ -224,7 +224,7 @@ public class DirectorTests
         Assert.Equal(1, Arena.Instance.Players[0].Kills);
     }
 
-    [Fact] // J22 Old Birds
+    [Fact] // Old Birds
     public void OldBirdsAreMortalOnArtificeOnly()
     {
         var world = Host.World("Artifice");
@@ -248,7 +248,7 @@ public class DirectorTests
         Assert.False(elsewhere.isEnemyDead || elsewhere.enemyHP != 3);
     }
 
-    [Fact] // J22 Rend dogs
+    [Fact] // Rend dogs
     public void RendDogsAreSmallIndoorBitersWithACooldown()
     {
         var world = Host.World("Rend", true);
@@ -270,7 +270,7 @@ public class DirectorTests
         Assert.False(local.isPlayerDead);
     }
 
-    [Fact] // J22 Assurance hazards
+    [Fact] // Assurance hazards
     public void AssuranceHazardsFollowTheCurveAndAvoidEntrances()
     {
         var world = Host.World("Assurance");

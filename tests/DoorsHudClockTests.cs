@@ -10,7 +10,7 @@ using Object = UnityEngine.Object;
 
 namespace TheFinalQuota.Tests;
 
-/// <summary>J7 doors and teleporters, J8 HUD, J9 clock, J10 interior preparation, J16 weather, J17 credits, J23 and J24.</summary>
+/// <summary>Doors and teleporters, HUD, clock, interior preparation, weather, credits, performance log and process priority.</summary>
 public class DoorsHudClockTests
 {
     static int Mark() { lock (Host.Log) return Host.Log.Count; }
