@@ -44,7 +44,7 @@ namespace TheFinalQuota
             NativeItem.weight = 1f;
             NativeItem.requiresBattery = true;
             NativeItem.itemIsTrigger = true;
-            NativeItem.batteryUsage = 0.0001f;
+            NativeItem.batteryUsage = MapperPolicy.ScanBatteryUsage;
             NativeItem.automaticallySetUsingPower = false;
             NativeItem.syncUseFunction = false;
             NativeItem.saveItemVariable = true;

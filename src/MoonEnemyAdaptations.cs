@@ -38,10 +38,10 @@ namespace TheFinalQuota
         static class MortalOldBird
         {
             /// <summary>
-            /// Harmony priority 800 runs this ahead of default-priority prefixes, so the mortal
-            /// type is in place before anything else reads enemyType.
+            /// Priority.First runs this ahead of default-priority prefixes, so the mortal type is
+            /// in place before anything else reads enemyType.
             /// </summary>
-            [HarmonyPriority(800)]
+            [HarmonyPriority(Priority.First)]
             static void Prefix(EnemyAI __instance)
             {
                 if (!Artifice || !(__instance is RadMechAI) || __instance.enemyType == null) return;

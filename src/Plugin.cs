@@ -217,7 +217,7 @@ internal static class NewSavePatch
         string file = manager.currentSaveFileName;
         if (file == "LCChallengeFile" || ES3.FileExists(file)) return;
         ES3.Save("TFQ.Mode", true, file); ES3.Save("TFQ.Starter", false, file);
-        ES3.Save("FileGameVers", manager.gameVersionNum, file); ES3.Save("GroupCredits", 100000, file);
+        ES3.Save("FileGameVers", manager.gameVersionNum, file); ES3.Save("GroupCredits", CreditPolicy.Reserve, file);
         Plugin.Log.LogInfo("Created new TFQ save " + file);
     }
 }
