@@ -61,8 +61,7 @@ namespace TheFinalQuota
                     // never triggers departure.
                     if (p.isPlayerDead) anyDead = true;
                 }
-                int pending = Pending;
-                return DeparturePolicy.AllDead(alive, pending, anyDead);
+                return DeparturePolicy.AllDead(alive, Pending, anyDead);
             }
         }
 

@@ -18,7 +18,7 @@ namespace TheFinalQuota
         /// nested call returns at once.
         /// </summary>
         static bool draining;
-    static readonly FrameGate maintenance = new FrameGate();
+        static readonly FrameGate maintenance = new FrameGate();
         static StartOfRound currentRound;
         static Terminal terminal;
         static ItemDropship dropship;
@@ -35,7 +35,7 @@ namespace TheFinalQuota
             Vector3 above = (round.middleOfShipNode != null ? round.middleOfShipNode.position
                 : round.playerSpawnPositions[0].position) + Vector3.up * 0.6f;
             RaycastHit hit;
-            if (!UnityEngine.Physics.Raycast(above, Vector3.down, out hit, 4f,
+            if (!Physics.Raycast(above, Vector3.down, out hit, 4f,
                 268437760, QueryTriggerInteraction.Ignore))
             {
                 return above;

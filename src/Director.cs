@@ -102,7 +102,7 @@ public static class Director
     [HarmonyPatch]
     private static class SuppressNativeIndoorSpawning
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase>
+        private static IEnumerable<System.Reflection.MethodBase>
             TargetMethods()
         {
             yield return AccessTools.Method(typeof(RoundManager), nameof(RoundManager.BeginEnemySpawning));
@@ -368,7 +368,7 @@ public static class Director
     [HarmonyPatch]
     private static class PeacefulCompanyCounter
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             foreach (var name in new[] {
                 nameof(DepositItemsDesk.Attack), nameof(DepositItemsDesk.AttackPlayersServerRpc),
@@ -451,7 +451,7 @@ public static class Director
     [HarmonyPatch(typeof(CadaverGrowthAI), nameof(CadaverGrowthAI.GrowInTiles))]
     private static class BoundedCompanyPlantTiles
     {
-        private static void Prefix(CadaverGrowthAI __instance, out System.Collections.Generic.List<TileWithGrowth> __state)
+        private static void Prefix(CadaverGrowthAI __instance, out List<TileWithGrowth> __state)
         {
             // __state holds the tiles frozen only for this call. Null means the postfix restores
             // nothing.
@@ -474,7 +474,7 @@ public static class Director
         }
 
         private static void Postfix(CadaverGrowthAI __instance,
-            System.Collections.Generic.List<TileWithGrowth> __state)
+            List<TileWithGrowth> __state)
         {
             if (__state == null) return;
             // If this call brought the count to six, the permanent stop applies instead of the
@@ -566,7 +566,7 @@ public static class Director
     [HarmonyPatch]
     private static class NoJesterChase
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(EnemyAI), nameof(EnemyAI.SwitchToBehaviourState));
             yield return AccessTools.Method(typeof(EnemyAI), nameof(EnemyAI.SwitchToBehaviourStateOnLocalClient));
@@ -590,7 +590,7 @@ public static class Director
     [HarmonyPatch]
     private static class NoJesterGrab
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods()
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods()
         {
             yield return AccessTools.Method(typeof(JesterAI), nameof(JesterAI.OnCollideWithPlayer));
             yield return AccessTools.Method(typeof(JesterAI), nameof(JesterAI.KillPlayerServerRpc));
@@ -631,8 +631,8 @@ public static class Director
         // Host-only, and at most once per jester id.
         if (!Arena.Instance.IsHost || !ExplodedJesters.Add(jester.NetworkObjectId)) return;
         var center = jester.transform.position + Vector3.up * .8f;
-        var ids = new System.Collections.Generic.List<int>();
-        var damages = new System.Collections.Generic.List<int>();
+        var ids = new List<int>();
+        var damages = new List<int>();
         // Damage every unprotected player in range with a clear line from the blast.
         foreach (var player in StartOfRound.Instance.allPlayerScripts)
         {
@@ -1354,7 +1354,7 @@ public static class Director
         var mold = UnityEngine.Object.FindObjectOfType<MoldSpreadManager>();
         if (mold == null || mold.moldPrefab == null || mold.moldContainer == null ||
             mold.grassInstancer == null || !IsCompanyIndoorPosition(center)) return false;
-        var points = new System.Collections.Generic.List<Vector3>();
+        var points = new List<Vector3>();
         var path = new NavMeshPath();
         // 25 samples spaced 1.8 m, reaching 3.6 m each way. Each must snap within 1.5 m, stay
         // within 2 m of the center's height, sit indoors, keep 0.8 m from other plants and be

@@ -69,8 +69,8 @@ public sealed class Arena : MonoBehaviour {
             var manager = NetworkManager.Singleton;
             if (manager != null && !manager.IsListening)
             {
-                string current = System.Text.Encoding.ASCII.GetString(manager.NetworkConfig.ConnectionData ?? System.Array.Empty<byte>());
-                if (!current.Contains(",TFQ09")) manager.NetworkConfig.ConnectionData = System.Text.Encoding.ASCII.GetBytes(current + ",TFQ09");
+                string current = Encoding.ASCII.GetString(manager.NetworkConfig.ConnectionData ?? Array.Empty<byte>());
+                if (!current.Contains(",TFQ09")) manager.NetworkConfig.ConnectionData = Encoding.ASCII.GetBytes(current + ",TFQ09");
             }
             yield return null;
         }
@@ -135,7 +135,7 @@ public sealed class Arena : MonoBehaviour {
                     if (Players.TryGetValue(id, out var row) && !row.Dead && p.isPlayerDead) Death(p);
                 }
                 // Keys are copied first because the loop removes entries.
-                foreach (int player in System.Linq.Enumerable.ToArray(respawnTimers.Keys))
+                foreach (int player in respawnTimers.Keys.ToArray())
                     if (Time.realtimeSinceStartup >= respawnTimers[player])
                     {
                         respawnTimers.Remove(player);
@@ -185,7 +185,7 @@ public sealed class Arena : MonoBehaviour {
     {
         if (!IsHost || roundAssigned) return;
         // The low 31 bits of the current ticks, so RunId is never negative.
-        RunId = (int)(System.DateTime.UtcNow.Ticks & int.MaxValue);
+        RunId = (int)(DateTime.UtcNow.Ticks & int.MaxValue);
         roundAssigned = true;
         // Kill bookkeeping from the previous run is cleared so old enemy ids cannot commit.
         proofs.Clear(); confirmed.Clear(); owners.Clear();
@@ -315,9 +315,8 @@ public sealed class Arena : MonoBehaviour {
             Broadcast("heal", p.Player.ToString());
         if (accepted)
         {
-            var shell = StartOfRound.Instance.allPlayerScripts[p.Player];
             // Three ammo items are placed half a unit above the killer, jittered by up to 0.2.
-            for (int i = 0; i < 3; i++) SpawnItem("ammo", shell.transform.position + Vector3.up * .5f + UnityEngine.Random.insideUnitSphere * .2f);
+            for (int i = 0; i < 3; i++) SpawnItem("ammo", player.transform.position + Vector3.up * .5f + UnityEngine.Random.insideUnitSphere * .2f);
             Broadcast("reward", p.Player.ToString());
         }
         SaveRecords(); Sync();
