@@ -204,10 +204,10 @@ namespace TheFinalQuota
 
         private static GameObject CreateInScene(string name, Scene scene)
         {
-            var registrar = new GameObject(name);
-            SceneManager.MoveGameObjectToScene(registrar, scene);
-            Created.Add(registrar);
-            return registrar;
+            var created = new GameObject(name);
+            SceneManager.MoveGameObjectToScene(created, scene);
+            Created.Add(created);
+            return created;
         }
 
         private static void EnsureSceneInfrastructure(SelectableLevel level)

@@ -675,10 +675,10 @@ public static class Director
         });
         // The despawn waits 0.25 s of real time. ApplyExplosion looks the jester up among spawned
         // objects to mark it dead and silence it, and that only works while it is still spawned.
-        Arena.Instance.StartCoroutine(DespawnJester(jester.NetworkObject));
+        Arena.Instance.StartCoroutine(DespawnEnemy(jester.NetworkObject));
     }
 
-    private static IEnumerator DespawnJester(NetworkObject obj, float delay = .25f)
+    private static IEnumerator DespawnEnemy(NetworkObject obj, float delay = .25f)
     {
         yield return new WaitForSecondsRealtime(delay);
         // Rechecks the object, since it may be gone after the delay.
@@ -725,7 +725,7 @@ public static class Director
                 }
                 // Only the host despawns, after a per-species delay.
                 if (Arena.Instance.IsHost)
-                    Arena.Instance.StartCoroutine(DespawnJester(networkObject,
+                    Arena.Instance.StartCoroutine(DespawnEnemy(networkObject,
                         MoonPolicy.EnvironmentalDespawnDelay(nearby.GetType().Name)));
             }
             finally { EnvironmentalKillInProgress = false; }

@@ -94,8 +94,8 @@ public sealed class QuotaHud : MonoBehaviour
                 nativeHidden?.GetValue(HUDManager.Instance) is bool hidden && hidden;
             hudText.gameObject.SetActive(!blocked && nativeVisible);
             string tip = "BUY GEAR\nCHOOSE A MOON";
-            if (arena.Running && player != null && arena.Players.TryGetValue((int)player.playerClientId, out var pp))
-                tip = $"KILLS {pp.Kills}  LIVES {pp.Lives}\nNEXT {pp.Streak % 3}/3  THREAT {Director.Threat}{(pp.Pending ? "\nREVIVING" : pp.Dead ? "\nSPECTATING" : "")}";
+            if (arena.Running && player != null && arena.Players.TryGetValue((int)player.playerClientId, out var runner))
+                tip = $"KILLS {runner.Kills}  LIVES {runner.Lives}\nNEXT {runner.Streak % 3}/3  THREAT {Director.Threat}{(runner.Pending ? "\nREVIVING" : runner.Dead ? "\nSPECTATING" : "")}";
             else if (!StartOfRound.Instance.inShipPhase)
                 tip = Departure.CanDepart ? "READY TO LEAVE" : (Director.Ready ? "ENTER TO BEGIN" : "PREPARING COMPLEX");
             var level = StartOfRound.Instance.currentLevel;
@@ -127,8 +127,8 @@ public sealed class QuotaHud : MonoBehaviour
             // The overlay sits 10 below the sprint meter, lined up with the chat's left edge and
             // at least 18 from the area's left side.
             var sprint = RectTransformUtility.CalculateRelativeRectTransformBounds(area, player.sprintMeterUI.rectTransform);
-            float funds = ui.chatText != null ? RectTransformUtility.CalculateRelativeRectTransformBounds(area, ui.chatText.rectTransform).min.x : area.rect.xMin + 24;
-            hudText.rectTransform.anchoredPosition = new Vector2(Mathf.Max(18f, funds - area.rect.xMin), sprint.min.y - area.rect.yMax - 10f);
+            float chatLeft = ui.chatText != null ? RectTransformUtility.CalculateRelativeRectTransformBounds(area, ui.chatText.rectTransform).min.x : area.rect.xMin + 24;
+            hudText.rectTransform.anchoredPosition = new Vector2(Mathf.Max(18f, chatLeft - area.rect.xMin), sprint.min.y - area.rect.yMax - 10f);
         }
         if (layoutHud != ui) // Restore the previous owner before reading new defaults.
         {

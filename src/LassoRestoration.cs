@@ -116,17 +116,17 @@ namespace TheFinalQuota {
                 var target = ai.targetPlayer;
                 // While a pull is in progress the contact range widens from 1.7 m to 2.3 m
                 // so the victim stays locked.
-                int structural = Contact(ai, target, data.Combat.Pulling ? 2.3f : 1.7f) ? (int)target.playerClientId : -1;
+                int contact = Contact(ai, target, data.Combat.Pulling ? 2.3f : 1.7f) ? (int)target.playerClientId : -1;
                 // If the victim died and came back with a new life id mid-pull, disengage rather
                 // than continue the pull on the new life.
-                if (data.Combat.Pulling && structural >= 0 && Arena.Instance.LifeId(structural) != data.VictimLife)
+                if (data.Combat.Pulling && contact >= 0 && Arena.Instance.LifeId(contact) != data.VictimLife)
                     engaged = false;
-                int action = data.Combat.Step(Time.deltaTime, structural, engaged);
+                int action = data.Combat.Step(Time.deltaTime, contact, engaged);
                 // Action 1 begins an attack and fixes the victim; later packets for that attack
                 // reuse the stored Victim and VictimLife.
                 if (action == 1) {
-                    data.Victim = structural;
-                    data.VictimLife = Arena.Instance.LifeId(structural);
+                    data.Victim = contact;
+                    data.VictimLife = Arena.Instance.LifeId(contact);
                 }
                 // Clients resolve the enemy by NetworkObjectId, so nothing is sent until it is
                 // spawned.

@@ -93,13 +93,13 @@ namespace TheFinalQuota
             // The request is cloned from an existing item's confirmation node, so it keeps the
             // game's confirm and deny options. First throws if no such node exists.
             var standardBuy = buyVerb.compatibleNouns.First(noun => noun.result != null && noun.result.buyItemIndex >= 0 && noun.result.isConfirmationNode);
-            var request2 = UnityEngine.Object.Instantiate(standardBuy.result); request2.name = "TFQMapperRequest"; request2.buyItemIndex = itemIndex; request2.itemCost = Price; request2.isConfirmationNode = true;
-            request2.displayText = "You have requested to order Mapper. Total cost of items: [totalCost].\n\nPlease CONFIRM or DENY.\n\n";
+            var mapperRequest = UnityEngine.Object.Instantiate(standardBuy.result); mapperRequest.name = "TFQMapperRequest"; mapperRequest.buyItemIndex = itemIndex; mapperRequest.itemCost = Price; mapperRequest.isConfirmationNode = true;
+            mapperRequest.displayText = "You have requested to order Mapper. Total cost of items: [totalCost].\n\nPlease CONFIRM or DENY.\n\n";
             // Only the option whose result buys an item gets a private clone. The other options
             // keep sharing the original result nodes.
-            request2.terminalOptions = standardBuy.result.terminalOptions.Select(option => { var result = option.result; if (result != null && result.buyItemIndex >= 0) { result = UnityEngine.Object.Instantiate(result); result.name = "TFQMapperPurchase"; result.buyItemIndex = itemIndex; result.itemCost = Price; result.isConfirmationNode = false; result.displayText = "Ordered [variableAmount] Mapper. Your new balance is [playerCredits].\n\n"; } return new CompatibleNoun(option.noun, result); }).ToArray();
+            mapperRequest.terminalOptions = standardBuy.result.terminalOptions.Select(option => { var result = option.result; if (result != null && result.buyItemIndex >= 0) { result = UnityEngine.Object.Instantiate(result); result.name = "TFQMapperPurchase"; result.buyItemIndex = itemIndex; result.itemCost = Price; result.isConfirmationNode = false; result.displayText = "Ordered [variableAmount] Mapper. Your new balance is [playerCredits].\n\n"; } return new CompatibleNoun(option.noun, result); }).ToArray();
             var keyword = existingKeyword; if (keyword == null) { keyword = ScriptableObject.CreateInstance<TerminalKeyword>(); keyword.name = "TFQMapperKeyword"; } keyword.word = "mapper"; keyword.defaultVerb = buyVerb; keyword.specialKeywordResult = null;
-            buyVerb.compatibleNouns = buyVerb.compatibleNouns.Concat(new[] { new CompatibleNoun(keyword, request2) }).ToArray();
+            buyVerb.compatibleNouns = buyVerb.compatibleNouns.Concat(new[] { new CompatibleNoun(keyword, mapperRequest) }).ToArray();
             terminal.terminalNodes.allKeywords = MapperPolicy.BindMapperKeyword(
                 original, keyword, word => word.word);
             shopReady = true; Plugin.Log.LogInfo("TFQ Mapper restored using native prefab; price=488 shopIndex=" + itemIndex);
@@ -118,7 +118,7 @@ namespace TheFinalQuota
         /// Every Terminal.Start resets shopReady. Outside the mode, a host decides from the
         /// "TFQ.Mode" value in its save file, which defaults to false.
         /// </summary>
-        [HarmonyPatch(typeof(Terminal), "Start")] private static class ShopRegistration { private static void Prefix(Terminal __instance) { cachedTerminal = __instance; shopReady = false; var creditMode = Arena.IsMode; var menu = GameNetworkManager.Instance; if (!creditMode && NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost && menu != null) creditMode = ES3.Load("TFQ.Mode", menu.currentSaveFileName, false); if (creditMode) RegisterShop(__instance); } }
+        [HarmonyPatch(typeof(Terminal), "Start")] private static class ShopRegistration { private static void Prefix(Terminal __instance) { cachedTerminal = __instance; shopReady = false; var creditMode = Arena.IsMode; var manager = GameNetworkManager.Instance; if (!creditMode && NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost && manager != null) creditMode = ES3.Load("TFQ.Mode", manager.currentSaveFileName, false); if (creditMode) RegisterShop(__instance); } }
         /// <summary>
         /// If the mode is known only after the terminal started, registration is retried every
         /// frame until it succeeds.

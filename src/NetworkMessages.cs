@@ -424,15 +424,15 @@ public sealed class Arena : MonoBehaviour {
         else if (host && e.Run == RunId && e.Kind.StartsWith("lasso-", StringComparison.Ordinal)) LassoRestoration.Receive(e.Kind, e.Payload);
         else if (host && e.Run == RunId && e.Kind == "heal" && int.TryParse(e.Payload, out int player))
         {
-            var shell = StartOfRound.Instance.allPlayerScripts.ElementAtOrDefault(player);
-            if (shell != null && !shell.isPlayerDead)
+            var healed = StartOfRound.Instance.allPlayerScripts.ElementAtOrDefault(player);
+            if (healed != null && !healed.isPlayerDead)
             {
-                shell.health = 100; shell.bleedingHeavily = false; shell.criticallyInjured = false;
+                healed.health = 100; healed.bleedingHeavily = false; healed.criticallyInjured = false;
                 // Every client resets health on its copy of the player. Only the healed player's
                 // own client updates the HUD and injury state.
-                if (shell == GameNetworkManager.Instance.localPlayerController)
+                if (healed == GameNetworkManager.Instance.localPlayerController)
                 {
-                    shell.MakeCriticallyInjured(false);
+                    healed.MakeCriticallyInjured(false);
                     HUDManager.Instance.UpdateHealthUI(100, false);
                 }
             }
